@@ -29,6 +29,8 @@ foreach (var message in new[] { "Create", "Update" })
     platform.RegisterStep(message, Platform.PreOperation, plugin);
     platform.RegisterStep(message, Platform.PostOperation, plugin);
 }
+platform.RegisterStep("PublishXml", Platform.PostOperation, plugin);
+platform.RegisterStep("PublishAllXml", Platform.PostOperation, plugin);
 
 var accountId = Guid.Empty;
 foreach (var value in args)

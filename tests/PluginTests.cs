@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Query;
@@ -33,6 +34,9 @@ public class PluginTests
             platform.RegisterStep(message, Platform.PreOperation, plugin);
             platform.RegisterStep(message, Platform.PostOperation, plugin);
         }
+
+        platform.RegisterStep("PublishXml", Platform.PostOperation, plugin);
+        platform.RegisterStep("PublishAllXml", Platform.PostOperation, plugin);
     }
 
     [Fact]
@@ -126,6 +130,26 @@ public class PluginTests
 
         var error = Assert.Throws<InvalidPluginExecutionException>(() => Save($"{a}|"));
         Assert.Equal($"tuneMultiCheckBox configuration file / webresource ({ConfigName}) {message}.", error.Message);
+    }
+
+    [Theory]
+    [InlineData(true, false, true)]
+    [InlineData(true, true, false)]
+    [InlineData(false, false, true)]
+    public void PublishingReloadsConfigurationAsNeeded(bool publishXml, bool otherWebResource, bool reloaded)
+    {
+        AddRelationship(new ManyToManyRelationshipMetadata { IsCustomRelationship = true });
+        Save($"{a}|");
+        SetConfig("<configuration />");
+
+        var id = publishXml ? (otherWebResource ? Guid.NewGuid() : configId) : Guid.Empty;
+        platform.Execute(publishXml
+            ? new PublishXmlRequest { ParameterXml = $"<importexportxml><webresources><webresource>{id:B}</webresource></webresources></importexportxml>" }
+            : new PublishAllXmlRequest());
+        var next = Save($"{b}|");
+
+        Assert.Equal(reloaded, Stored("account", next).Contains("tunecrm_categories"));
+        Assert.Equal(reloaded ? Sorted() : Sorted(b), Links(next));
     }
 
     private void AddRelationship(RelationshipMetadataBase relationship)

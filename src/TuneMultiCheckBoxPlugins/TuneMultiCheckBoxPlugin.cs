@@ -7,7 +7,8 @@ namespace TuneMultiCheckBoxPlugins
 
     /// <summary>
     /// The plug-in class that the platform calls. Register it for these steps (all synchronous):
-    /// Create and Update, pre-operation and post-operation, on each configured entity.
+    /// Create and Update, pre-operation and post-operation, on each configured entity;
+    /// PublishXml and PublishAllXml, post-operation.
     /// </summary>
     public class TuneMultiCheckBoxPlugin : PluginBase<Entity>
     {
@@ -18,6 +19,9 @@ namespace TuneMultiCheckBoxPlugins
                 this.RegisterStep(Stage.PreOperation, message, r => new Manager(r).PrepareRelationsUpdate());
                 this.RegisterStep(Stage.PostOperation, message, r => new Manager(r).UpdateRelations());
             }
+
+            this.RegisterStep(Stage.PostOperation, "PublishXml", Manager.UpdateConfigAsNeeded);
+            this.RegisterStep(Stage.PostOperation, "PublishAllXml", Manager.UpdateConfig);
         }
     }
 }
