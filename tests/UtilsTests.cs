@@ -57,10 +57,13 @@ public class UtilsTests
 
         var reordered = Record(b, a).GetExtendedValue<IEnumerable<Entity>>("to", Record(a, b));
         var added = Record(a, b).GetExtendedValue<IEnumerable<Entity>>("to", Record(a));
+        var list = Record(b, a).GetExtendedValue<List<Entity>>("to", Record(a, b));
 
         Assert.Equal(new[] { b.Id, a.Id }, reordered.NewValue.Select(r => r.Id));
         Assert.False(reordered.IsModified);
         Assert.True(added.IsModified);
+        Assert.Equal(new[] { b.Id, a.Id }, list.NewValue.Select(r => r.Id));
+        Assert.False(list.IsModified);
     }
 
     [Fact]

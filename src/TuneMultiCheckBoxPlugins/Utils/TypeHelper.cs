@@ -23,12 +23,12 @@ namespace TuneMultiCheckBoxPlugins.Utils
         }
 
         /// <summary>
-        /// Only generic types can pass. A string is IEnumerable&lt;char&gt; but not generic, so it
-        /// is never treated as a list.
+        /// Only generic types that are or implement IEnumerable&lt;&gt; pass, such as List&lt;X&gt;.
+        /// A string is IEnumerable&lt;char&gt; but not generic, so it is never treated as a list.
         /// </summary>
         public static bool IsGenericEnumerable(Type type)
         {
-            return type.IsGenericType && typeof(System.Collections.Generic.IEnumerable<>).IsAssignableFrom(type.GetGenericTypeDefinition());
+            return type.IsGenericType && GetEnumerableType(type) != null;
         }       
     }
 }
