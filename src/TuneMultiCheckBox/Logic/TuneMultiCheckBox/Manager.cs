@@ -103,17 +103,15 @@ namespace TuneMultiCheckBox.Logic.TuneMultiCheckBox
                                                                               r.Value.Trim().Equals(configWebresourceId.ToString("B").Trim(), StringComparison.InvariantCultureIgnoreCase));
 
             if (!shouldInvalidateConfigCache) return;
-            // Clearing first is required: LoadConfig only builds a new Configuration when the
-            // static field is null.
-            Manager.Config = null;
-            LoadConfig(localContext);
+            // The new Configuration replaces the cached one in one step, so a constructor running
+            // at the same time never finds the static field null.
+            Manager.Config = new Configuration(localContext);
         }
 
 
         public static void UpdateConfig(PluginBase<Entity>.LocalPluginContext localContext)
         {
-            Manager.Config = null;
-            LoadConfig(localContext);
+            Manager.Config = new Configuration(localContext);
         }
 
 	    private static void LoadConfig(PluginBase<Entity>.LocalPluginContext localContext)
