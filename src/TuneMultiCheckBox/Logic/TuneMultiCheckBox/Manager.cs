@@ -130,13 +130,13 @@ namespace TuneMultiCheckBox.Logic.TuneMultiCheckBox
 		{
             if (ExcludedEntityList != null) return;
 
-		    var c1 = new MetadataFilterExpression(LogicalOperator.And);
-            c1.Conditions.Add(new MetadataConditionExpression("IsIntersect", MetadataConditionOperator.Equals, true));
-            c1.Conditions.Add(new MetadataConditionExpression("IsCustomizable", MetadataConditionOperator.Equals, false));
+		    var criteria = new MetadataFilterExpression(LogicalOperator.And);
+            criteria.Conditions.Add(new MetadataConditionExpression("IsIntersect", MetadataConditionOperator.Equals, true));
+            criteria.Conditions.Add(new MetadataConditionExpression("IsCustomizable", MetadataConditionOperator.Equals, false));
 
-            var entityQueryExpressExpression = new EntityQueryExpression()
+            var entityQueryExpression = new EntityQueryExpression()
             {
-                Criteria = c1
+                Criteria = criteria
             };
 
             using (var orgContext = localContext.OrganizationContext)
@@ -144,7 +144,7 @@ namespace TuneMultiCheckBox.Logic.TuneMultiCheckBox
                 var request = new RetrieveMetadataChangesRequest()
                         {
 						ClientVersionStamp = null,
-						Query = entityQueryExpressExpression
+						Query = entityQueryExpression
 					};
 
                 var response = (RetrieveMetadataChangesResponse)orgContext.Execute(request);
