@@ -54,8 +54,7 @@ namespace TuneMultiCheckBox.Utils
         {
             get
             {
-                Guid? result = (this.PreImage != null) ? this.PreImage.Id : this.Target.Id;
-                return result;
+                return (this.PreImage != null) ? this.PreImage.Id : this.Target.Id;
             }
         }
 
@@ -63,8 +62,7 @@ namespace TuneMultiCheckBox.Utils
         {
             get
             {
-                string result = (this.PreImage != null) ? this.PreImage.LogicalName : this.Target.LogicalName;
-                return result;
+                return (this.PreImage != null) ? this.PreImage.LogicalName : this.Target.LogicalName;
             }
         }
 

@@ -92,8 +92,8 @@ namespace TuneMultiCheckBox.Utils
                 // e.g. {A, B} against {B, A} is not modified. Items must be Entity or Cast throws.
                 if (TypeHelper.IsGenericEnumerable(type))
                 {
-                    List<Guid> oldValueIds = ((IEnumerable)(object)this.OldValue).Cast<Entity>().Select(r => r.Id).ToList();
-                    List<Guid> newValueIds = ((IEnumerable)(object)this.NewValue).Cast<Entity>().Select(r => r.Id).ToList();
+                    List<Guid> oldValueIds = ((IEnumerable)this.OldValue).Cast<Entity>().Select(r => r.Id).ToList();
+                    List<Guid> newValueIds = ((IEnumerable)this.NewValue).Cast<Entity>().Select(r => r.Id).ToList();
                     var changes = oldValueIds.Except(newValueIds).Union(newValueIds.Except(oldValueIds));
                     return changes.Any();
                 }
