@@ -16,7 +16,7 @@ namespace TuneMultiCheckBox.Logic.TuneMultiCheckBox
     /// </summary>
     public class Configuration
     {
-        private const string WebResourceName = "tunecrm_TuneCrmTools/xml/TuneMultiCheckBox/config.xml";
+        public const string WebResourceName = "tunecrm_TuneCrmTools/xml/TuneMultiCheckBox/config.xml";
 
         public Configuration(PluginBase<Microsoft.Xrm.Sdk.Entity>.LocalPluginContext localContext)
         {

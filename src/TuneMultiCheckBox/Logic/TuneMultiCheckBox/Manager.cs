@@ -84,13 +84,13 @@ namespace TuneMultiCheckBox.Logic.TuneMultiCheckBox
             using (var ctx = localContext.OrganizationContextAsSystemUser)
             {
                 var configWebResource = ctx.WebResourceSet
-                    .Where(r => r.Name == "tunecrm_TuneCrmTools/xml/TuneMultiCheckBox/config.xml")
+                    .Where(r => r.Name == Configuration.WebResourceName)
                     .Select(r => new { WebResourceId = r.WebResourceId })
                     .FirstOrDefault();
                 if (configWebResource == null)
                 {
                     var message = string.Format("tuneMultiCheckBox configuration file / webresource ({0}) is not found.",
-                        "tunecrm_TuneCrmTools/xml/TuneMultiCheckBox/config.xml");
+                        Configuration.WebResourceName);
                     throw Configuration.BuildConfigException(message, null);
                 }
 
